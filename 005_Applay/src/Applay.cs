@@ -152,14 +152,19 @@ namespace Applay
                 }
             }
 
-            var returnValue = Invoke(arguments, methodInfo);
-
-            // A scope opened by the caller is left open, so errors from several calls collect in
-            // one state. If the invoked method throws, the temporary scope is not disposed and
-            // remains on the wrapper.
-            if (wasScopeNull)
+            object returnValue;
+            try
             {
-                wrapper.ValidationScope.Dispose();
+                returnValue = Invoke(arguments, methodInfo);
+            }
+            finally
+            {
+                // A scope opened by the caller is left open, so errors from several calls collect in
+                // one state. The temporary scope is disposed, also when the invoked method throws.
+                if (wasScopeNull)
+                {
+                    wrapper.ValidationScope.Dispose();
+                }
             }
 
             return new ReturnMessage(returnValue,
@@ -403,6 +408,7 @@ namespace Applay
         }
     }
 
+    [Serializable]
     public class UnauthorizedException : Exception
     {
         public UnauthorizedException()
