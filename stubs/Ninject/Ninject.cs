@@ -77,10 +77,11 @@ namespace Ninject
 
         private object Activate(IServiceProvider services, Type implementation)
         {
+            var context = new Context();
             var reference = new InstanceReference { Instance = ActivatorUtilities.CreateInstance(services, implementation) };
             foreach (var strategy in strategies)
             {
-                strategy.Activate(new Context(), reference);
+                strategy.Activate(context, reference);
             }
             return reference.Instance;
         }
