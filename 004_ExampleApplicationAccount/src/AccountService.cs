@@ -62,12 +62,14 @@ namespace Example.Application.Account
 
         private static string HashPassword(string email, string password)
         {
-            var hasher = new SHA512Cng();
-            var hashable = Encoding.Default.GetBytes(email.ToLower() + password);
+            using (var hasher = new SHA512Cng())
+            {
+                var hashable = Encoding.Default.GetBytes(email.ToLower() + password);
 
-            var hashedPassword = hasher.ComputeHash(hashable);
+                var hashedPassword = hasher.ComputeHash(hashable);
 
-            return Convert.ToBase64String(hashedPassword);
+                return Convert.ToBase64String(hashedPassword);
+            }
         }
     }
 }

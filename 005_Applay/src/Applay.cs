@@ -202,13 +202,14 @@ namespace Applay
 
         private IEnumerable<IAuthorizationFilter> AuthorizationFiltersFor(MethodInfo methodInfo)
         {
-            // Filter order is global filters, then class attributes, then method attributes. Every
-            // filter runs, and any one of them can clear IsAuthorized.
+            // Filter order is global filters, then the service class's attributes (also for a method
+            // it inherits), then method attributes. Every filter runs, and any one of them can clear
+            // IsAuthorized.
             var filters = wrapper.Filters
                                  .OfType<IAuthorizationFilter>()
                                  .ToList();
 
-            filters.AddRange(methodInfo.DeclaringType.GetCustomAttributes(true).OfType<IAuthorizationFilter>());
+            filters.AddRange(methodInfo.ReflectedType.GetCustomAttributes(true).OfType<IAuthorizationFilter>());
             filters.AddRange(methodInfo.GetCustomAttributes(true).OfType<IAuthorizationFilter>());
 
             return filters;

@@ -31,8 +31,15 @@ namespace Applay.Tests
         public int Age { get; set; }
     }
 
+    public class PeopleServiceBase : Service
+    {
+        public void Inherited()
+        {
+        }
+    }
+
     [Authorize]
-    public class PeopleService : Service
+    public class PeopleService : PeopleServiceBase
     {
         public bool Save([Required] string userName, [Display(Name = "Admin flag")][Range(typeof(bool), "false", "false")] bool isAdmin)
         {
@@ -134,6 +141,7 @@ namespace Applay.Tests
 
             user = new GenericPrincipal(new GenericIdentity(""), new string[0]);
             Assert.Throws<UnauthorizedException>(() => service.Save("bob", false));
+            Assert.Throws<UnauthorizedException>(() => service.Inherited());
         }
 
         [Fact]
