@@ -35,8 +35,8 @@ namespace Example.Application.Account
 
         public bool Register(RegisterModel model)
         {
-            var emailInUseException = entities.Of<User>().Any(u => u.Email == model.Email);
-            if (emailInUseException)
+            var emailInUse = entities.Of<User>().Any(u => u.Email == model.Email);
+            if (emailInUse)
             {
                 ModelState.AddError("A user with the same email address already exists.", "Email");
             }
