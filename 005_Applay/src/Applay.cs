@@ -223,9 +223,8 @@ namespace Applay
             var parameters = methodInfo.GetParameters()
                                        .Where(p => !p.IsOut)
                                        .ToArray();
-            var n = arguments.Count();
 
-            for (var i = 0; i < n; i++)
+            for (var i = 0; i < arguments.Length; i++)
             {
                 var argument = arguments[i];
                 var parameterInfo = parameters[i];
