@@ -396,13 +396,9 @@ namespace Applay
             // " a, ,b " gives ["a","b"].
             var split = original.Split(',');
             var trimmed = from piece in split
-                          select new
-                          {
-                              piece,
-                              trimmed = piece.Trim()
-                          } into n
-                          where !string.IsNullOrEmpty(n.trimmed)
-                          select n.trimmed;
+                          let trimmedPiece = piece.Trim()
+                          where !string.IsNullOrEmpty(trimmedPiece)
+                          select trimmedPiece;
 
             return trimmed.ToArray();
         }
